@@ -21,3 +21,17 @@ internal sealed record LiveLogUpdate(
     int RowsRead,
     int NodesRead,
     bool Recovered = false);
+
+/// <summary>
+/// One Alerts → Log row. Message is the row's condition or JSON body and Status its delivery text
+/// ("Webhook …"); SourceId is the UI Automation runtime id of the row, when known.
+/// </summary>
+internal sealed record AlertLogEntry(
+    int Number,
+    string Time,
+    string Name,
+    string Symbol,
+    string Message,
+    string RawText,
+    string Status,
+    string? SourceId);

@@ -1,0 +1,7 @@
+namespace TViewAlertsCopier.Tests;
+
+public class SupportReminderTests
+{
+    [Fact]
+    public void SelfTestOfTheSupportReminderPasses() => SupportTests.Core();
+}
