@@ -32,13 +32,7 @@ internal sealed class ApplicationLog : IDisposable
                 while (reader.ReadLine() is { } line)
                     if (line.Length > 0)
                         entries.Add(Parse(line));
-            // A record cut short by a crash has no newline, so the next one must start a new line.
-            if (stream.Length > 0)
-            {
-                stream.Seek(-1, SeekOrigin.End);
-                if (stream.ReadByte() != '\n')
-                    stream.WriteByte((byte)'\n');
-            }
+            JsonLines.EndCutLine(stream);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
@@ -69,11 +63,7 @@ internal sealed class ApplicationLog : IDisposable
             try
             {
                 if (stream is not null)
-                {
-                    stream.Seek(0, SeekOrigin.End);
-                    stream.Write(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(entry) + "\n"));
-                    stream.Flush();
-                }
+                    JsonLines.Append(stream, entry, durable: false);
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException or ObjectDisposedException)
             {

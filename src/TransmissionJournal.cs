@@ -28,13 +28,7 @@ internal sealed class TransmissionJournal : IDisposable
         {
             stream = new FileStream(full, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
             reserved = [.. Read(stream).Select(record => record.Id)];
-            // A line cut short by a crash is closed first, so the next record starts on its own line.
-            if (stream.Length > 0)
-            {
-                stream.Seek(-1, SeekOrigin.End);
-                if (stream.ReadByte() != '\n')
-                    stream.WriteByte((byte)'\n');
-            }
+            JsonLines.EndCutLine(stream);
         }
         catch
         {
@@ -79,13 +73,7 @@ internal sealed class TransmissionJournal : IDisposable
         writerLock.Dispose();
     }
 
-    private void Append(Record record)
-    {
-        var line = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(record) + "\n");
-        stream.Seek(0, SeekOrigin.End);
-        stream.Write(line);
-        stream.Flush(true);
-    }
+    private void Append(Record record) => JsonLines.Append(stream, record, durable: true);
 
     /// <summary>
     /// A line that does not parse is one that a crash cut short before its write returned.
