@@ -20,7 +20,7 @@ internal sealed record UiNode(
     bool Enabled,
     bool Offscreen,
     bool Actionable,
-    AutomationElement? Element);
+    AutomationElement Element);
 
 /// <summary>
 /// Nodes in tree order, each parent before its children. Partial means the read stopped early and
@@ -49,10 +49,10 @@ internal static class BrowserUi
 
     /// <summary>
     /// Web pages pad names with no-break and zero-width spaces, which the eye reads as a plain
-    /// space or as nothing, so all of them count as whitespace here.
+    /// space or as nothing: zero-width characters are removed, other whitespace runs become one space.
     /// </summary>
     internal static string Normalize(string text) =>
-        Regex.Replace(text ?? "", @"[\s\u200B-\u200D\u2060\uFEFF]+", " ").Trim();
+        Regex.Replace(Regex.Replace(text ?? "", @"[\u200B-\u200D\u2060\uFEFF]", ""), @"\s+", " ").Trim();
 
     internal static bool NameMatches(string name, params string[] names)
     {

@@ -273,10 +273,9 @@ internal sealed class CopierWindow : Window
 
     private async Task WindowPickedAsync(MouseClick click)
     {
+        // The hook stays until it has swallowed this press's button-up, and then removes itself.
         if (windowHook is null)
             return;
-        windowHook.Dispose();
-        windowHook = null;
         // A click on the copier itself, such as on Cancel selection, ends the selection.
         if (click.Window == new WindowInteropHelper(this).Handle)
         {
@@ -307,6 +306,8 @@ internal sealed class CopierWindow : Window
         await readGate.WaitAsync();
         try
         {
+            // Opens Alerts and its Log tab when they are closed, and waits for stable rows.
+            await Task.Run(() => AlertsLog.ReadAsync(WindowCapture.Read(window), attempt.Token), attempt.Token);
             var source = await Task.Run(() => SourceBinding.Capture(window, attempt.Token), attempt.Token);
             source.AutoReturn = autoReturn.IsChecked == true;
             // Tab returns are reported from the reading thread.
@@ -682,6 +683,8 @@ internal sealed class CopierWindow : Window
                 State($"{label} not set: BUY and SELL must be different click targets.", true);
                 return;
             }
+            // A selection cancelled while the target was read is not saved.
+            pick.Token.ThrowIfCancellationRequested();
             switch (label)
             {
                 case "QTY": qty = binding; break;
@@ -714,8 +717,10 @@ internal sealed class CopierWindow : Window
         if (windowHook is not null)
         {
             windowHook.Dispose();
+            // A hook that already picked its window was only waiting for the button-up.
+            if (!windowHook.Reported)
+                State("Window selection cancelled.", false);
             windowHook = null;
-            State("Window selection cancelled.", false);
         }
     }
 

@@ -19,8 +19,8 @@ internal static class PointerSelection
             // Waits by the stopwatch, because a timer may end a few milliseconds early and the
             // countdown must last its full five seconds.
             var due = TimeSpan.FromSeconds(step);
-            while (clock.Elapsed < due)
-                await Task.Delay(due - clock.Elapsed + TimeSpan.FromMilliseconds(1), token);
+            for (var left = due - clock.Elapsed; left > TimeSpan.Zero; left = due - clock.Elapsed)
+                await Task.Delay(left + TimeSpan.FromMilliseconds(1), token);
         }
         token.ThrowIfCancellationRequested();
         if (!Native.GetCursorPos(out var point))

@@ -18,6 +18,8 @@ internal sealed class SelectionHook : IDisposable
     private bool reported;
     private bool swallowUp;
 
+    internal bool Reported => reported;
+
     public SelectionHook(Action<MouseClick> clicked, bool suppress)
     {
         this.clicked = clicked;
@@ -48,7 +50,9 @@ internal sealed class SelectionHook : IDisposable
             }
             else if (message == Native.MessageLeftButtonUp && swallowUp)
             {
+                // The selection is complete once its press has ended, so the hook removes itself.
                 swallowUp = false;
+                Dispose();
                 return 1;
             }
         }
