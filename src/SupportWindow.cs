@@ -239,6 +239,19 @@ sealed class SupportWindow : Window
                 Finish(SupportChoice.ContinueFree);
             }
         };
+        // The title bar's close button and Alt+F4 continue for free too; a failed save keeps the
+        // window open.
+        Closing += (_, e) =>
+        {
+            if (chosen)
+                return;
+            try { choose(SupportChoice.ContinueFree); chosen = true; }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+            {
+                e.Cancel = true;
+                Failure($"Could not save your reminder choice: {error.Message}");
+            }
+        };
     }
 
     void AddClickTarget(string name, string id, Rect bounds, Action clicked)
@@ -271,6 +284,7 @@ sealed class SupportWindow : Window
 
     readonly Canvas art;
     bool changing;
+    bool chosen;
     readonly CheckBox disabled;
     readonly WrapPanel choices;
 
@@ -342,7 +356,7 @@ sealed class SupportWindow : Window
     {
         // Close sits after choose, so a failed save leaves the window open and shows the error
         // instead.
-        try { choose(choice); Close(); }
+        try { choose(choice); chosen = true; Close(); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         { Failure($"Could not save your reminder choice: {error.Message}"); }
     }
