@@ -409,7 +409,7 @@ internal static class CopierTests
                     // title bar. The check confirms the root window there is this one before any
                     // click is injected.
                     var title = new Native.Point { X = rect.Left + 80, Y = rect.Top + 14 };
-                    Check(Native.GetAncestor(Native.WindowFromPoint(title), 2) == hwnd,
+                    Check(Native.GetAncestor(Native.WindowFromPoint(title), Native.GetAncestorRoot) == hwnd,
                         "Synthetic activation must not click another application");
                     Native.SetCursorPos(title.X, title.Y);
                     // The click is injected from a pool thread so the UI thread stays free to
@@ -462,7 +462,7 @@ internal static class CopierTests
                         var cropHandle = new System.Windows.Interop.WindowInteropHelper(crop).Handle;
                         // The press point must belong to the crop window so no other application
                         // receives it.
-                        Check(Native.GetAncestor(Native.WindowFromPoint(new() { X = (int)start.X, Y = (int)start.Y }), 2)
+                        Check(Native.GetAncestor(Native.WindowFromPoint(new() { X = (int)start.X, Y = (int)start.Y }), Native.GetAncestorRoot)
                             == cropHandle, "The crop drag must target only the screenshot window");
                         Native.SetCursorPos((int)start.X, (int)start.Y);
                         // Press, move and release are separate with pauses, so the dialog sees a
@@ -572,7 +572,7 @@ internal static class CopierTests
                     {
                         Native.GetWindowRect(observerHandle, out var rect);
                         var title = new Native.Point { X = rect.Left + 80, Y = rect.Top + 14 };
-                        Check(Native.GetAncestor(Native.WindowFromPoint(title), 2) == observerHandle,
+                        Check(Native.GetAncestor(Native.WindowFromPoint(title), Native.GetAncestorRoot) == observerHandle,
                             "Observer activation must target only its synthetic title bar");
                         Native.SetCursorPos(title.X, title.Y);
                         await Task.Run(RawClick);
