@@ -430,7 +430,7 @@ internal static class CopierTests
                 // painted button.
                 var buyPoint = Capture(surface, new(surface.Buy.Left + 45, surface.Buy.Top + 20));
                 var sellPoint = Capture(surface, new(surface.Sell.Left + 45, surface.Sell.Top + 20));
-                var q = await Task.Run(() => TargetBinding.Capture(qtyPoint, true));
+                var qty = await Task.Run(() => TargetBinding.Capture(qtyPoint, true));
                 var buy = await Task.Run(() => TargetBinding.Capture(buyPoint, false));
                 var sell = await Task.Run(() => TargetBinding.Capture(sellPoint, false));
                 var shot = await Task.Run(() => buy.CaptureImage(CancellationToken.None));
@@ -513,7 +513,7 @@ internal static class CopierTests
                 Console.WriteLine("PASS: real screenshot crop dialog, drag-to-pixel mapping and Use selection");
 
                 // Quantity 2 must be typed before the click, giving exactly "BUY:2".
-                await Task.Run(() => SignalSender.SendAsync(new Signal(2, "BUY"), q, buy, CancellationToken.None));
+                await Task.Run(() => SignalSender.SendAsync(new Signal(2, "BUY"), qty, buy, CancellationToken.None));
                 Check(actions.SequenceEqual(["BUY:2"]), "Visual BUY must enter quantity and click the saved painted button");
 
                 // The new surface has a new automation element, and Moved swaps the painted
@@ -527,7 +527,7 @@ internal static class CopierTests
                 var movedShot = await Task.Run(() => sell.CaptureImage(CancellationToken.None));
                 // The score is printed for diagnosis only; nothing is checked on it.
                 Console.WriteLine($"VISUAL DIAGNOSTIC: expected moved SELL score={VisualMatcher.At(movedShot.Frame, sell.Visual, Screen(surface.Sell)):F3}");
-                await Task.Run(() => SignalSender.SendAsync(new Signal(3, "SELL"), q, sell, CancellationToken.None));
+                await Task.Run(() => SignalSender.SendAsync(new Signal(3, "SELL"), qty, sell, CancellationToken.None));
                 Check(actions.SequenceEqual(["BUY:2", "SELL:3"]),
                     "Visual SELL must follow a moved painted button after its UIA surface was recreated");
 
@@ -537,7 +537,7 @@ internal static class CopierTests
                 surface.InvalidateVisual();
                 await Task.Delay(150);
                 var blocked = false;
-                try { await Task.Run(() => SignalSender.SendAsync(new Signal(8, "BUY"), q, buy, CancellationToken.None)); }
+                try { await Task.Run(() => SignalSender.SendAsync(new Signal(8, "BUY"), qty, buy, CancellationToken.None)); }
                 catch (InvalidOperationException) { blocked = true; }
                 Check(blocked && actions.Count == 2 && quantity.Text == "3",
                     "Duplicate visual buttons must block before editing QTY");
@@ -546,7 +546,7 @@ internal static class CopierTests
                 surface.InvalidateVisual();
                 await Task.Delay(150);
                 blocked = false;
-                try { await Task.Run(() => SignalSender.SendAsync(new Signal(8, "BUY"), q, buy, CancellationToken.None)); }
+                try { await Task.Run(() => SignalSender.SendAsync(new Signal(8, "BUY"), qty, buy, CancellationToken.None)); }
                 catch (InvalidOperationException) { blocked = true; }
                 Check(blocked && actions.Count == 2 && quantity.Text == "3", "Missing visual buttons must block before editing QTY");
                 surface.Missing = false;
@@ -615,7 +615,7 @@ internal static class CopierTests
                 });
                 quantity.TextChanged += moveDuringEntry;
                 blocked = false;
-                try { await Task.Run(() => SignalSender.SendAsync(new Signal(9, "BUY"), q, buy, CancellationToken.None)); }
+                try { await Task.Run(() => SignalSender.SendAsync(new Signal(9, "BUY"), qty, buy, CancellationToken.None)); }
                 catch (InvalidOperationException) { blocked = true; }
                 quantity.TextChanged -= moveDuringEntry;
                 Check(blocked && actions.Count == 2, "Visual movement during QTY entry must block the side click");
@@ -910,7 +910,7 @@ internal static class CopierTests
                     var qtyPoint = CapturePoint(qty);
                     var buyPoint = CapturePoint(buy);
                     var sellPoint = CapturePoint(sell);
-                    var qbTarget = await CaptureWithCountdown(qtyPoint, true);
+                    var qtyTarget = await CaptureWithCountdown(qtyPoint, true);
                     var buyTarget = await CaptureWithCountdown(buyPoint, false);
                     var sellTarget = await CaptureWithCountdown(sellPoint, false);
 
@@ -958,10 +958,10 @@ internal static class CopierTests
                         qty.Focus();
                         await Task.Delay(150);
                         var buyAt = await Task.Run(() => SignalSender.SendAsync(new Signal(5, "BUY"),
-                            qbTarget, buyTarget, timeout.Token));
+                            qtyTarget, buyTarget, timeout.Token));
                         Check(buys == 1 && sells == 0 && qty.Text == "5", "BUY quantity and click");
                         var sellAt = await Task.Run(() => SignalSender.SendAsync(new Signal(2, "SELL"),
-                            qbTarget, sellTarget, timeout.Token));
+                            qtyTarget, sellTarget, timeout.Token));
                         Check(buys == 1 && sells == 1 && qty.Text == "2" && sellAt >= buyAt,
                             "SELL quantity and click");
                         Check(actions.SequenceEqual(["BUY:5", "SELL:2"]),
@@ -980,7 +980,7 @@ internal static class CopierTests
                         var rejectedQuantity = false;
                         try
                         {
-                            await Task.Run(() => SignalSender.SendAsync(new Signal(9, "BUY"), qbTarget, buyTarget, timeout.Token));
+                            await Task.Run(() => SignalSender.SendAsync(new Signal(9, "BUY"), qtyTarget, buyTarget, timeout.Token));
                         }
                         catch (InvalidOperationException)
                         {
@@ -1015,8 +1015,8 @@ internal static class CopierTests
                         Automation.AutomationProperties.SetName(coordinateSurface, "Updated painted panel summary");
                         await Task.Delay(100);
 
-                        await Task.Run(() => SignalSender.SendAsync(new Signal(3, "BUY"), qbTarget, customBuy, timeout.Token));
-                        await Task.Run(() => SignalSender.SendAsync(new Signal(4, "SELL"), qbTarget, customSell, timeout.Token));
+                        await Task.Run(() => SignalSender.SendAsync(new Signal(3, "BUY"), qtyTarget, customBuy, timeout.Token));
+                        await Task.Run(() => SignalSender.SendAsync(new Signal(4, "SELL"), qtyTarget, customSell, timeout.Token));
                         Check(coordinateActions.SequenceEqual(["BUY:3", "SELL:4"]),
                             "Custom coordinates must receive QTY before the correct side click");
                         Check(coordinatePoints[0].X == customBuyPoint.Screen.X && coordinatePoints[0].Y == customBuyPoint.Screen.Y
@@ -1032,16 +1032,16 @@ internal static class CopierTests
                         buy.Margin = new System.Windows.Thickness(40, 25, 12, 12);
                         await Task.Delay(150);
                         var movedBuyPoint = CapturePoint(buy);
-                        await Task.Run(() => SignalSender.SendAsync(new Signal(3, "BUY"), qbTarget, buyTarget, timeout.Token));
+                        await Task.Run(() => SignalSender.SendAsync(new Signal(3, "BUY"), qtyTarget, buyTarget, timeout.Token));
                         Check(buys == 2 && sells == 1 && qty.Text == "3" && clickPoints[^1].X == movedBuyPoint.Screen.X
                             && clickPoints[^1].Y == movedBuyPoint.Screen.Y,
                             "Semantic controls must follow window resize and internal layout changes");
                         var blocked = false;
-                        try { await Task.Run(() => SignalSender.SendAsync(new Signal(8, "BUY"), qbTarget, customBuy, timeout.Token)); }
+                        try { await Task.Run(() => SignalSender.SendAsync(new Signal(8, "BUY"), qtyTarget, customBuy, timeout.Token)); }
                         catch (InvalidOperationException) { blocked = true; }
                         Check(blocked && coordinateActions.Count == 2 && qty.Text == "3",
                             "Painted coordinate controls must still reject layout changes before editing QTY");
-                        await Task.Run(() => SignalSender.SendAsync(new Signal(2, "SELL"), qbTarget, sellTarget, timeout.Token));
+                        await Task.Run(() => SignalSender.SendAsync(new Signal(2, "SELL"), qtyTarget, sellTarget, timeout.Token));
                         // The last click point before the move is the reference for the offset
                         // check.
                         var beforeMovePoint = clickPoints[^1];
@@ -1050,7 +1050,7 @@ internal static class CopierTests
                         target.Top += 20;
                         await Task.Delay(150);
                         Native.GetWindowRect(targetHwnd, out var afterMoveRect);
-                        await Task.Run(() => SignalSender.SendAsync(new Signal(2, "SELL"), qbTarget, sellTarget, timeout.Token));
+                        await Task.Run(() => SignalSender.SendAsync(new Signal(2, "SELL"), qtyTarget, sellTarget, timeout.Token));
                         // The click must shift by exactly the window offset (35, 20), within 1 px.
                         Check(sells == 3 && qty.Text == "2"
                             && Math.Abs(clickPoints[^1].X - beforeMovePoint.X - afterMoveRect.Left + beforeMoveRect.Left) <= 1
@@ -1087,7 +1087,7 @@ internal static class CopierTests
                         targetLayout.Children.Insert(1, recreatedBuy);
                         buy = recreatedBuy;
                         await Task.Delay(150);
-                        await Task.Run(() => SignalSender.SendAsync(new Signal(5, "BUY"), qbTarget, buyTarget, timeout.Token));
+                        await Task.Run(() => SignalSender.SendAsync(new Signal(5, "BUY"), qtyTarget, buyTarget, timeout.Token));
                         // buys reaches 3 only if the recreated controls were found by their stable
                         // IDs.
                         Check(buys == 3 && qty.Text == "5", "Recreated controls with unique stable IDs must be reacquired in the original target context");
@@ -1099,7 +1099,7 @@ internal static class CopierTests
                         targetLayout.Children.Add(ambiguousBuy);
                         await Task.Delay(100);
                         blocked = false;
-                        try { await Task.Run(() => SignalSender.SendAsync(new Signal(8, "BUY"), qbTarget, buyTarget, timeout.Token)); }
+                        try { await Task.Run(() => SignalSender.SendAsync(new Signal(8, "BUY"), qtyTarget, buyTarget, timeout.Token)); }
                         catch (InvalidOperationException) { blocked = true; }
                         Check(blocked && buys == 3 && qty.Text == "5", "Ambiguous matching BUY buttons must block before quantity entry");
                         targetLayout.Children.Remove(ambiguousBuy);
@@ -1109,7 +1109,7 @@ internal static class CopierTests
                         targetTabs.SelectedItem = targetOtherTab;
                         await Task.Delay(100);
                         blocked = false;
-                        try { await Task.Run(() => SignalSender.SendAsync(new Signal(8, "BUY"), qbTarget, buyTarget, timeout.Token)); }
+                        try { await Task.Run(() => SignalSender.SendAsync(new Signal(8, "BUY"), qtyTarget, buyTarget, timeout.Token)); }
                         catch (InvalidOperationException) { blocked = true; }
                         Check(blocked && buys == 3 && qty.Text == "5", "A different target tab with the same title must not receive a signal");
                         targetTabs.SelectedItem = targetOrderTab;
@@ -1121,7 +1121,7 @@ internal static class CopierTests
                         { if (qty.Text == "11") buy.Margin = new System.Windows.Thickness(60, 30, 12, 12); });
                         qty.TextChanged += changeLayout;
                         blocked = false;
-                        try { await Task.Run(() => SignalSender.SendAsync(new Signal(11, "BUY"), qbTarget, buyTarget, timeout.Token)); }
+                        try { await Task.Run(() => SignalSender.SendAsync(new Signal(11, "BUY"), qtyTarget, buyTarget, timeout.Token)); }
                         catch (InvalidOperationException) { blocked = true; }
                         finally { qty.TextChanged -= changeLayout; }
                         Check(blocked && buys == 3, "Layout changes after quantity entry must stop before clicking BUY");
