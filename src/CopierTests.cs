@@ -1132,14 +1132,14 @@ internal static class CopierTests
                 var journalPath = Path.Combine(monitorJournalDirectory, "journal.jsonl");
                 // A fresh journal in its own directory, so no earlier reservation affects this
                 // window.
-                var designWindow = new CopierWindow(journalPath);
+                var copierWindow = new CopierWindow(journalPath);
                 var sentBuysBeforeUi = buys;
                 var sentSellsBeforeUi = sells;
-                designWindow.Show();
+                copierWindow.Show();
                 await Task.Delay(250);
-                Check(designWindow.Title == Program.WindowTitle, "Window title includes the application version");
-                Check(designWindow.Background == Theme.Background, "Main application must have a dark background");
-                var designHandle = new System.Windows.Interop.WindowInteropHelper(designWindow).Handle;
+                Check(copierWindow.Title == Program.WindowTitle, "Window title includes the application version");
+                Check(copierWindow.Background == Theme.Background, "Main application must have a dark background");
+                var copierHandle = new System.Windows.Interop.WindowInteropHelper(copierWindow).Handle;
 
                 // QTY, BUY and SELL buttons are exposed as "Click to set ... coordinates"; other
                 // names are used as given.
@@ -1147,7 +1147,7 @@ internal static class CopierTests
                 {
                     await Task.Run(() =>
                     {
-                        var element = Automation.AutomationElement.FromHandle(designHandle);
+                        var element = Automation.AutomationElement.FromHandle(copierHandle);
                         var buttonKind = new Automation.PropertyCondition(Automation.AutomationElement.ControlTypeProperty, Automation.ControlType.Button);
                         var visibleName = name is "QTY" or "BUY" or "SELL" ? "Click to set " + name + " coordinates" : name;
                         var nameCondition = new Automation.PropertyCondition(Automation.AutomationElement.NameProperty, visibleName);
@@ -1161,7 +1161,7 @@ internal static class CopierTests
                 {
                     return await Task.Run(() =>
                     {
-                        var element = Automation.AutomationElement.FromHandle(designHandle);
+                        var element = Automation.AutomationElement.FromHandle(copierHandle);
                         var texts = element.FindAll(Automation.TreeScope.Descendants,
                             new Automation.PropertyCondition(Automation.AutomationElement.ControlTypeProperty, Automation.ControlType.Text));
                         return texts.Cast<Automation.AutomationElement>().Any(text =>
@@ -1172,7 +1172,7 @@ internal static class CopierTests
                 {
                     return await Task.Run(() =>
                     {
-                        var grid = Automation.AutomationElement.FromHandle(designHandle).FindFirst(
+                        var grid = Automation.AutomationElement.FromHandle(copierHandle).FindFirst(
                             Automation.TreeScope.Descendants,
                             new Automation.PropertyCondition(Automation.AutomationElement.ControlTypeProperty, Automation.ControlType.DataGrid));
                         // The first DataGrid in the main window is the alert table; the LOG grid
@@ -1193,7 +1193,7 @@ internal static class CopierTests
                 await Ui("LOG");
                 await Task.Delay(100);
                 // The LOG button opens an owned window; Single requires exactly one.
-                var diagnosticWindow = designWindow.OwnedWindows.OfType<ApplicationLogWindow>().Single();
+                var diagnosticWindow = copierWindow.OwnedWindows.OfType<ApplicationLogWindow>().Single();
                 var diagnosticGrid = (DataGrid)System.Windows.LogicalTreeHelper.FindLogicalNode(diagnosticWindow, "ApplicationLogRows")!;
                 var messageBox = (TextBox)System.Windows.LogicalTreeHelper.FindLogicalNode(diagnosticWindow, "ApplicationLogMessage")!;
                 Check(diagnosticGrid.Columns.Select(column => column.Header?.ToString()).SequenceEqual(["DATE", "TIME", "LEVEL", "MESSAGE"]),
@@ -1202,7 +1202,7 @@ internal static class CopierTests
                 var diagnosticState = typeof(CopierWindow).GetMethod("State",
                     System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
                 // State(message, true) records the message as an ERROR entry.
-                diagnosticState.Invoke(designWindow, [uiMessage, true]);
+                diagnosticState.Invoke(copierWindow, [uiMessage, true]);
                 var liveEntry = diagnosticGrid.Items.Cast<ApplicationLogEntry>().Single(entry => entry.Message == uiMessage);
                 Check(liveEntry.Level == "ERROR" && System.Text.RegularExpressions.Regex.IsMatch(liveEntry.Date, @"^\d{4}-\d{2}-\d{2}$")
                     && liveEntry.Time.Contains('.'),
@@ -1210,12 +1210,12 @@ internal static class CopierTests
                 diagnosticGrid.SelectedItem = liveEntry;
                 Check(messageBox.Text == uiMessage, "LOG must show the full selected message");
                 await Ui("LOG");
-                Check(designWindow.OwnedWindows.OfType<ApplicationLogWindow>().Count() == 1,
+                Check(copierWindow.OwnedWindows.OfType<ApplicationLogWindow>().Count() == 1,
                     "Repeated LOG clicks must reuse the same window");
                 diagnosticWindow.Close();
                 // Reopening must show the stored history once, not append it again.
                 await Ui("LOG");
-                diagnosticWindow = designWindow.OwnedWindows.OfType<ApplicationLogWindow>().Single();
+                diagnosticWindow = copierWindow.OwnedWindows.OfType<ApplicationLogWindow>().Single();
                 diagnosticGrid = (DataGrid)System.Windows.LogicalTreeHelper.FindLogicalNode(diagnosticWindow, "ApplicationLogRows")!;
                 Check(diagnosticGrid.Items.Cast<ApplicationLogEntry>().Count(entry => entry.Message == uiMessage) == 1,
                     "Closing and reopening LOG must retain history without duplicate entries");
@@ -1241,7 +1241,7 @@ internal static class CopierTests
                     }
                 }
 
-                var intervalSelector = (ComboBox)System.Windows.LogicalTreeHelper.FindLogicalNode(designWindow, "CheckIntervalSelector")!;
+                var intervalSelector = (ComboBox)System.Windows.LogicalTreeHelper.FindLogicalNode(copierWindow, "CheckIntervalSelector")!;
                 Check(intervalSelector.Items.Cast<CheckInterval>().Select(option => option.Label)
                     .SequenceEqual(["1 sec", "5 sec", "15 sec", "30 sec", "1 min"]),
                     "The UI must offer all requested check intervals");
@@ -1252,7 +1252,7 @@ internal static class CopierTests
                 var previousSells = sells;
                 var previousCoordinateActions = coordinateActions.Count;
                 // Connecting loads the current log while copying remains stopped.
-                await designWindow.ConnectAsync(sourceHwnd);
+                await copierWindow.ConnectAsync(sourceHwnd);
                 Check(await LogRows() == 2, "The initial log must load");
                 var fastSource = await Task.Run(() => SourceBinding.Capture(sourceHwnd, CancellationToken.None));
                 // A separate reader on its own source binding. It runs alongside the window's own
@@ -1337,7 +1337,7 @@ internal static class CopierTests
                         .SequenceEqual(["Beta", "Gamma"]), "Multiple new alerts must be retained and ordered oldest first");
                 while (await LogRows() < 5 && elapsedCheck.Elapsed < TimeSpan.FromSeconds(4)) await Task.Delay(150);
                 Check(await LogRows() == 5, "Switching to 1 second must reschedule automatic checks");
-                var strategySelector = (ComboBox)System.Windows.LogicalTreeHelper.FindLogicalNode(designWindow, "StrategySelector")!;
+                var strategySelector = (ComboBox)System.Windows.LogicalTreeHelper.FindLogicalNode(copierWindow, "StrategySelector")!;
                 Check(strategySelector.Items.Contains("Beta"), "Automatically discovered alert names must be selectable");
 
                 // Same name, message and time as the previous Gamma, but in a new UI row, so it is
@@ -1359,7 +1359,7 @@ internal static class CopierTests
                 Check(statusOnly.Changed == null && statusOnly.LatestUpdate?.Status
                     == "Webhook successfully delivered" && statusOnly.RowsRead == 1,
                     "Delivery-only changes must update one row without creating a new signal");
-                var alertTable = (DataGrid)System.Windows.LogicalTreeHelper.FindLogicalNode(designWindow, "AlertRows")!;
+                var alertTable = (DataGrid)System.Windows.LogicalTreeHelper.FindLogicalNode(copierWindow, "AlertRows")!;
                 var resets = 0;
                 ((System.Collections.Specialized.INotifyCollectionChanged)alertTable.Items)
                     .CollectionChanged += (_, e) => { if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset) resets++; };
@@ -1395,7 +1395,7 @@ internal static class CopierTests
                     "Recovered reading must return to the one-row fast path");
                 Console.WriteLine("PASS: recreated Log panel and row runtime IDs reconnect, history is not replayed, fast one-row polling resumes");
 
-                var autoReturnSelector = (CheckBox)System.Windows.LogicalTreeHelper.FindLogicalNode(designWindow, "AutoReturnTab")!;
+                var autoReturnSelector = (CheckBox)System.Windows.LogicalTreeHelper.FindLogicalNode(copierWindow, "AutoReturnTab")!;
                 Check(autoReturnSelector.IsChecked == true, "Automatic return must be enabled by default");
                 // The checkbox and fastSource are set separately because fastSource is this run's
                 // own binding, not the window's.
@@ -1453,7 +1453,7 @@ internal static class CopierTests
                     var binding = await Task.Run(() => TargetBinding.Capture(expected, quantityBinding));
                     typeof(CopierWindow).GetField(field,
                         System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-                        .SetValue(designWindow, binding);
+                        .SetValue(copierWindow, binding);
                 }
                 // Only "Alpha" is the copied strategy. Every alert added after Start has another
                 // name, so those rows end as "Other alert" and buys, sells and coordinateActions
@@ -1463,7 +1463,7 @@ internal static class CopierTests
                 // Start the real loop and switch to another tab; the session must return to the saved tab
                 // and keep the alert received meanwhile.
                 var activeCopy = (Task)typeof(CopierWindow).GetMethod("StartAsync",
-                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(designWindow, null)!;
+                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(copierWindow, null)!;
                 // Waits for the session to report COPYING before the tab is switched away.
                 await WaitForStatus("COPYING");
                 browserTabs.SelectedItem = otherBrowserTab;
@@ -1478,9 +1478,9 @@ internal static class CopierTests
                         .Single(row => row.Name == "While on another tab").Status == "Other alert",
                     "The active session must return to the saved tab and retain alerts received while another tab was selected");
                 await Ui("LOG");
-                Check(designWindow.OwnedWindows.OfType<ApplicationLogWindow>().Count() == 1 && !activeCopy.IsCompleted,
+                Check(copierWindow.OwnedWindows.OfType<ApplicationLogWindow>().Count() == 1 && !activeCopy.IsCompleted,
                     "LOG must be available during copying without stopping the active session");
-                designWindow.OwnedWindows.OfType<ApplicationLogWindow>().Single().Close();
+                copierWindow.OwnedWindows.OfType<ApplicationLogWindow>().Single().Close();
                 // Hiding the Alerts group makes the log unreadable, so the session must report
                 // RECONNECTING and keep waiting.
                 group.Visibility = System.Windows.Visibility.Collapsed;
@@ -1529,18 +1529,18 @@ internal static class CopierTests
 
                 // Stop is invoked directly; the session task must end within 3 seconds.
                 typeof(CopierWindow).GetMethod("Stop",
-                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(designWindow, null);
+                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(copierWindow, null);
                 await activeCopy.WaitAsync(TimeSpan.FromSeconds(3));
 
                 // Stopping while reconnecting must end the session.
                 var secondCopy = (Task)typeof(CopierWindow).GetMethod("StartAsync",
-                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(designWindow, null)!;
+                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(copierWindow, null)!;
                 // Second session, stopped while it is reconnecting.
                 await WaitForStatus("COPYING");
                 group.Visibility = System.Windows.Visibility.Collapsed;
                 await WaitForStatus("RECONNECTING");
                 typeof(CopierWindow).GetMethod("Stop",
-                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(designWindow, null);
+                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(copierWindow, null);
                 await secondCopy.WaitAsync(TimeSpan.FromSeconds(3));
                 group.Visibility = System.Windows.Visibility.Visible;
                 Check(buys == previousBuys && sells == previousSells && coordinateActions.Count == previousCoordinateActions,
@@ -1550,7 +1550,7 @@ internal static class CopierTests
                 Check(buys == previousBuys && sells == previousSells && coordinateActions.Count == previousCoordinateActions,
                     "Automatic checks without Start must never dispatch a signal");
                 Console.WriteLine("PASS: all intervals offered; 5-second idle polling, switch to 1 second, new strategy discovery and no transmission before Start");
-                designWindow.Close();
+                copierWindow.Close();
                 // Opened only after the main window is closed. It must contain the ERROR entry and
                 // at least one RECONNECTING message.
                 using (var diagnostics = new ApplicationLog(Path.Combine(monitorJournalDirectory, "application-log.jsonl")))
